@@ -7,5 +7,6 @@ namespace EVROLIN.Login.Controllers
     {
         public int Id { get; set; }
         public string CompanyName { get; set; }
+        public string companyMasterCustomerID { get; set; }
     }
 }

@@ -1,0 +1,8 @@
+namespace EVROLIN.Data
+{
+    public class SELECTOPTION
+    {
+        public string TEXT { get; set; }
+        public string VALUE { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EVROLIN.Data
+{
+    public class UserInfo
+    {
+        public string MasterCustomerId { get; set; }
+    }
+}

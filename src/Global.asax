@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="EVROLIN.Login.MvcApplication" Language="C#" %>
