@@ -24,7 +24,7 @@ namespace EVROLIN.Login
                 if (!string.IsNullOrEmpty(token))
                 {
                     var returnURL = context.Request["ReturnURL"];
-                    if (string.IsNullOrEmpty(returnURL))
+                    if (string.IsNullOrEmpty(returnURL) || !IsMemberURL(returnURL))
                     {
                         returnURL = ConfigurationManager.AppSettings.Get("DefaultDestination");
                     }
@@ -72,6 +72,13 @@ namespace EVROLIN.Login
                 }
             }
            
+        }
+
+        // the token goes only to the member sites: the host of DefaultDestination
+        public static bool IsMemberURL(string url)
+        {
+            Uri uri;
+            return Uri.TryCreate(url, UriKind.Absolute, out uri) && uri.Host == new Uri(ConfigurationManager.AppSettings.Get("DefaultDestination")).Host;
         }
     }
 }

@@ -12,12 +12,12 @@ namespace EVROLIN.Business
     {
         static XElement Customer(string masterCustomerId, int subCustomerId)
         {
-            return DataStore.Root.Elements("Customer").FirstOrDefault(c => (string)c.Attribute("MasterCustomerId") == masterCustomerId && (int)c.Attribute("SubCustomerId") == subCustomerId);
+            return DataStore.Read(() => DataStore.Root.Elements("Customer").FirstOrDefault(c => (string)c.Attribute("MasterCustomerId") == masterCustomerId && (int)c.Attribute("SubCustomerId") == subCustomerId));
         }
 
         static XElement Country(string country)
         {
-            return DataStore.Root.Elements("Country").FirstOrDefault(c => (string)c.Attribute("Code") == country);
+            return DataStore.Read(() => DataStore.Root.Elements("Country").FirstOrDefault(c => (string)c.Attribute("Code") == country));
         }
 
         static IEnumerable<XElement> Codes(string subsystem, string type)
@@ -32,17 +32,17 @@ namespace EVROLIN.Business
 
         public static List<SELECTOPTION> GetPhoneCodes()
         {
-            return DataStore.Root.Elements("Country").Select(c => new SELECTOPTION { TEXT = c.Attribute("Name").Value + " (+" + c.Attribute("PhoneCode").Value + ")", VALUE = (string)c.Attribute("Code") }).ToList();
+            return DataStore.Read(() => DataStore.Root.Elements("Country").Select(c => new SELECTOPTION { TEXT = c.Attribute("Name").Value + " (+" + c.Attribute("PhoneCode").Value + ")", VALUE = (string)c.Attribute("Code") }).ToList());
         }
 
         public static List<SELECTOPTION> GetCodes(string subsystem, string type)
         {
-            return Options(Codes(subsystem, type));
+            return DataStore.Read(() => Options(Codes(subsystem, type)));
         }
 
         public static List<SELECTOPTION> GetSubCodes(string subsystem, string type, string code)
         {
-            return Options(Codes(subsystem, type).Where(c => (string)c.Attribute("Code") == code).Elements("SubCode"));
+            return DataStore.Read(() => Options(Codes(subsystem, type).Where(c => (string)c.Attribute("Code") == code).Elements("SubCode")));
         }
 
         public static List<SELECTOPTION> GetCustomerAddressStructures(string country)
@@ -59,8 +59,8 @@ namespace EVROLIN.Business
 
         public static List<Company> GetCompany(string prefix)
         {
-            return DataStore.Root.Elements("Company").Where(c => c.Attribute("Name").Value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                .Select(c => new Company { Id = (int)c.Attribute("Id"), CompanyName = (string)c.Attribute("Name"), companyMasterCustomerID = (string)c.Attribute("MasterCustomerId") }).ToList();
+            return DataStore.Read(() => DataStore.Root.Elements("Company").Where(c => c.Attribute("Name").Value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Select(c => new Company { Id = (int)c.Attribute("Id"), CompanyName = (string)c.Attribute("Name"), companyMasterCustomerID = (string)c.Attribute("MasterCustomerId") }).ToList());
         }
 
         public static UserInfo CreateNewUser(string email, string username, string password, string sufix, string prefix, string firstname, string middlename,
@@ -90,6 +90,8 @@ namespace EVROLIN.Business
                 return null;
             }
             errorMessage = SSOProvider.CreateUser(username, password, email, id + "|0") ? null : "SSO";
+            if (errorMessage != null)
+                DataStore.Save(() => Customer(id, 0).Remove());
             return new UserInfo { MasterCustomerId = id };
         }
 

@@ -16,6 +16,14 @@ namespace EVROLIN.Data
             get { return root; }
         }
 
+        public static T Read<T>(Func<T> query)
+        {
+            lock (root)
+            {
+                return query();
+            }
+        }
+
         public static void Save(Action change)
         {
             lock (root)

@@ -109,7 +109,7 @@ namespace EVROLIN.Login.Controllers
 
                     Session["MID"] = sso_user_id;
                     string URL = ReturnURL;
-                    if (bus_rule == "C" || string.IsNullOrEmpty(URL))
+                    if (bus_rule == "C" || string.IsNullOrEmpty(URL) || !LoggingFilterAttribute.IsMemberURL(URL))
                     {
                         URL = ConfigurationManager.AppSettings["DefaultDestination"];
                     }
@@ -156,6 +156,11 @@ namespace EVROLIN.Login.Controllers
 
         public string CreateRequestAsync(string strMethodName, string strJsonRequest)
         {
+            if (Session["MID"] == null)
+            {
+                Response.StatusCode = 403;
+                return "Sign in first";
+            }
             string uri;
             uri = ConfigurationManager.AppSettings["ShuffleexchangeAPI"].ToString() + strMethodName;
             NetworkCredential nc = null;
@@ -169,7 +174,7 @@ namespace EVROLIN.Login.Controllers
             request.Timeout = 900000;
             if (!string.IsNullOrEmpty(strJsonRequest))
             {
-                byte[] bytes = Encoding.ASCII.GetBytes(strJsonRequest);
+                byte[] bytes = Encoding.UTF8.GetBytes(strJsonRequest);
                 request.ContentLength = bytes.Length;
                 Stream os = request.GetRequestStream();
                 os.Write(bytes, 0, bytes.Length);
@@ -191,7 +196,7 @@ namespace EVROLIN.Login.Controllers
         private ActionResult AutoLogin(string username, string password, string ReturnURL)
         {
             string URL = ReturnURL;
-            if (string.IsNullOrEmpty(URL))
+            if (string.IsNullOrEmpty(URL) || !LoggingFilterAttribute.IsMemberURL(URL))
             {
                 URL = ConfigurationManager.AppSettings["DefaultDestination"];
             }
@@ -239,7 +244,7 @@ namespace EVROLIN.Login.Controllers
             }
             ViewBag.LogoutURs = logoutURLs;
             string returnURL = Convert.ToString(Request["ReturnURL"]);
-            if (string.IsNullOrEmpty(returnURL))
+            if (string.IsNullOrEmpty(returnURL) || !LoggingFilterAttribute.IsMemberURL(returnURL))
             {
                 //use configuration value
                 returnURL = ConfigurationManager.AppSettings["LogoutDestinationURL"];
@@ -339,7 +344,7 @@ namespace EVROLIN.Login.Controllers
                 );
 
                 //Employer
-                if (ui != null && !string.IsNullOrEmpty(realatedMasterCustomerId))
+                if (ui != null && !string.IsNullOrEmpty(realatedMasterCustomerId) && string.IsNullOrEmpty(errorMessage))
                 {
                     BusinessLayer.SaveEmployer(ui.MasterCustomerId, 0, 0, realatedMasterCustomerId, company, DateTime.Today, DateTime.MinValue, "", "", "","", true);
                 }
