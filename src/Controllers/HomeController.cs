@@ -26,7 +26,7 @@ namespace EVROLIN.Login.Controllers
         [LoggingFilter]
         public ActionResult Index()
         {
-            var ddd =  Request["ReturnURL"];
+            var returnURL =  Request["ReturnURL"];
            
             string sessionID = Session.SessionID.ToString();
            
@@ -36,12 +36,12 @@ namespace EVROLIN.Login.Controllers
                 ViewBag.Email = Request.QueryString["Email"].ToString();// this value passed in Login page
 
             }
-            if(string.IsNullOrEmpty(ddd))
+            if(string.IsNullOrEmpty(returnURL))
             {
-                ddd = ConfigurationManager.AppSettings["DefaultDestination"];
+                returnURL = ConfigurationManager.AppSettings["DefaultDestination"];
             }
-            ViewBag.ForgotUsernameURL = SSOProvider.ConstructSSOForgotUsernameURL(ddd) + "&r=" + ddd;
-            ViewBag.ForgotPasswordURL = SSOProvider.ConstructSSOForgotPasswordURL(ddd) + "&r=" + ddd;// constructed urls to forgot username and forget password 
+            ViewBag.ForgotUsernameURL = SSOProvider.ConstructSSOForgotUsernameURL(returnURL) + "&r=" + returnURL;
+            ViewBag.ForgotPasswordURL = SSOProvider.ConstructSSOForgotPasswordURL(returnURL) + "&r=" + returnURL;// constructed urls to forgot username and forget password 
            
             return View();
         }
@@ -82,9 +82,9 @@ namespace EVROLIN.Login.Controllers
         {
 
             // added logging 
-            System.Diagnostics.Stopwatch timemonitor1 = new System.Diagnostics.Stopwatch();
-            timemonitor1.Start();
-            string logtimforgep2 = "";
+            System.Diagnostics.Stopwatch timeMonitor = new System.Diagnostics.Stopwatch();
+            timeMonitor.Start();
+            string logTime = "";
 
             if (!string.IsNullOrEmpty(username))
             {
@@ -93,7 +93,7 @@ namespace EVROLIN.Login.Controllers
 
                 string sso_user_id = SSOProvider.Login(Session["userName"].ToString(), Session["password"].ToString());
                 
-                logtimforgep2 = logtimforgep2 + " 1 "+ Convert.ToString(timemonitor1.Elapsed);
+                logTime = logTime + " 1 "+ Convert.ToString(timeMonitor.Elapsed);
 
 
                 if (!string.IsNullOrEmpty(sso_user_id) && sso_user_id.IndexOf("|") > 0)
@@ -105,7 +105,7 @@ namespace EVROLIN.Login.Controllers
                         return Json(new { success = false }, JsonRequestBehavior.AllowGet);
                     }
 
-                     logtimforgep2 = logtimforgep2 + " 2 "+ Convert.ToString(timemonitor1.Elapsed);
+                     logTime = logTime + " 2 "+ Convert.ToString(timeMonitor.Elapsed);
 
                     Session["MID"] = sso_user_id;
                     string URL = ReturnURL;
@@ -115,7 +115,7 @@ namespace EVROLIN.Login.Controllers
                     }
                     string redirectURL = SSOProvider.ConstructSSOURLForAutoLogin(URL, username, password, false);
 
-                    logtimforgep2 = logtimforgep2 + " 3 "+ Convert.ToString(timemonitor1.Elapsed);
+                    logTime = logTime + " 3 "+ Convert.ToString(timeMonitor.Elapsed);
                     //set Session["SSOURL"]
                     Session["SSOURL"] = redirectURL;
 
@@ -123,14 +123,14 @@ namespace EVROLIN.Login.Controllers
                     if (!b2)
                     {
 
-                        logtimforgep2 = logtimforgep2 + " 4 "+ Convert.ToString(timemonitor1.Elapsed);
+                        logTime = logTime + " 4 "+ Convert.ToString(timeMonitor.Elapsed);
 
-                        return Json(new { success = true, autologin = false, gdpr = bus_rule == "C", log_time = logtimforgep2 }, JsonRequestBehavior.AllowGet);
+                        return Json(new { success = true, autologin = false, gdpr = bus_rule == "C", log_time = logTime }, JsonRequestBehavior.AllowGet);
                     }
 
-                    logtimforgep2 = logtimforgep2 + " 5 "+ Convert.ToString(timemonitor1.Elapsed);
+                    logTime = logTime + " 5 "+ Convert.ToString(timeMonitor.Elapsed);
                     
-                    return Json(new { success = true, autologin = true, gdpr = bus_rule == "C", url = redirectURL, log_time = logtimforgep2 });
+                    return Json(new { success = true, autologin = true, gdpr = bus_rule == "C", url = redirectURL, log_time = logTime });
 
                 }
             }
@@ -163,13 +163,12 @@ namespace EVROLIN.Login.Controllers
             }
             string uri;
             uri = ConfigurationManager.AppSettings["ShuffleexchangeAPI"].ToString() + strMethodName;
-            NetworkCredential nc = null;
-            nc = new NetworkCredential(ConfigurationManager.AppSettings["ShuffleexchangeUserName"].ToString(), ConfigurationManager.AppSettings["ShuffleexchangePassword"].ToString());
-            Uri nicUrl = new Uri(uri);
-            CredentialCache nic = new CredentialCache();
-            nic.Add(nicUrl, "Basic", nc);
+            NetworkCredential credential = new NetworkCredential(ConfigurationManager.AppSettings["ShuffleexchangeUserName"].ToString(), ConfigurationManager.AppSettings["ShuffleexchangePassword"].ToString());
+            Uri credentialUri = new Uri(uri);
+            CredentialCache credentials = new CredentialCache();
+            credentials.Add(credentialUri, "Basic", credential);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
-            request.Credentials = nic;
+            request.Credentials = credentials;
             request.Method = "POST";
             request.Timeout = 900000;
             if (!string.IsNullOrEmpty(strJsonRequest))
@@ -184,9 +183,9 @@ namespace EVROLIN.Login.Controllers
 
             string reason;
             string str;
-            using (StreamReader streamReaderhere = new StreamReader(response.GetResponseStream()))
+            using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
             {
-                reason = streamReaderhere.ReadToEnd();
+                reason = streamReader.ReadToEnd();
             }
             response.Close();
             str = reason;
@@ -242,7 +241,7 @@ namespace EVROLIN.Login.Controllers
                     logoutURLs.Add(logout.LogoutURL);
                 }
             }
-            ViewBag.LogoutURs = logoutURLs;
+            ViewBag.LogoutURLs = logoutURLs;
             string returnURL = Convert.ToString(Request["ReturnURL"]);
             if (string.IsNullOrEmpty(returnURL) || !LoggingFilterAttribute.IsMemberURL(returnURL))
             {
@@ -304,11 +303,11 @@ namespace EVROLIN.Login.Controllers
         {
             var accountData = BusinessLayer.GetCompany(Prefix);
             System.Web.HttpContext.Current.Session["CompanyInfo"] = accountData;
-            var country = accountData
+            var companies = accountData
             .Where(N => N.CompanyName.ToLower().StartsWith(Prefix.ToLower()))
             .Select(N => new { Key = N.companyMasterCustomerID, Value = N.CompanyName }).ToList();
 
-            return Json(country, JsonRequestBehavior.AllowGet);
+            return Json(companies, JsonRequestBehavior.AllowGet);
 
         }
 
@@ -331,22 +330,22 @@ namespace EVROLIN.Login.Controllers
             else
             {
                 List<Company> companyinfo = (List<Company>)System.Web.HttpContext.Current.Session["CompanyInfo"];
-                string realatedMasterCustomerId = companyinfo?.Where(x => x.CompanyName == company).Select(x => x.companyMasterCustomerID).FirstOrDefault();
+                string relatedMasterCustomerId = companyinfo?.Where(x => x.CompanyName == company).Select(x => x.companyMasterCustomerID).FirstOrDefault();
                 UserInfo ui;
                 ui = BusinessLayer.CreateNewUser(email, username, password, sufix, prefix, firstname, middlename, lastname, gender, position, jobtitle,
             addresstype, country, address_1, address_2,
             address_3, address_4, city, state, postal_code, location,
-            phone_country, phone_country_code, phone_area_code, phone_number, realatedMasterCustomerId, company, out errorMessage);
+            phone_country, phone_country_code, phone_area_code, phone_number, relatedMasterCustomerId, company, out errorMessage);
 
                 AppLog.Write("\n\r" +
                 "ReleatedMasterCustomerId :" + "\n" +
-                        "\r" + realatedMasterCustomerId, AppLog.LogMessageType.Info
+                        "\r" + relatedMasterCustomerId, AppLog.LogMessageType.Info
                 );
 
                 //Employer
-                if (ui != null && !string.IsNullOrEmpty(realatedMasterCustomerId) && string.IsNullOrEmpty(errorMessage))
+                if (ui != null && !string.IsNullOrEmpty(relatedMasterCustomerId) && string.IsNullOrEmpty(errorMessage))
                 {
-                    BusinessLayer.SaveEmployer(ui.MasterCustomerId, 0, 0, realatedMasterCustomerId, company, DateTime.Today, DateTime.MinValue, "", "", "","", true);
+                    BusinessLayer.SaveEmployer(ui.MasterCustomerId, 0, 0, relatedMasterCustomerId, company, DateTime.Today, DateTime.MinValue, "", "", "","", true);
                 }
                 if (!string.IsNullOrEmpty(errorMessage))
                 {

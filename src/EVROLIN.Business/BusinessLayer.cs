@@ -67,7 +67,7 @@ namespace EVROLIN.Business
             string lastname, string gender, string position, string jobtitle,
             string addresstype, string country, string address_1, string address_2,
             string address_3, string address_4, string city, string state, string postal_code, string location,
-            string phone_country, string phone_country_code, string phone_area_code, string phone_number, string realatedMasterCustomerId, string company, out string errorMessage)
+            string phone_country, string phone_country_code, string phone_area_code, string phone_number, string relatedMasterCustomerId, string company, out string errorMessage)
         {
             string id = null;
             DataStore.Save(() =>
